@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace xDialog
@@ -29,7 +30,7 @@ namespace xDialog
             FadeIn
         }
 
-        private readonly Timer fadeTimer = new Timer();
+        private readonly System.Windows.Forms.Timer fadeTimer = new System.Windows.Forms.Timer();
 
         private MsgBox(string text, string caption, Buttons buttons, BoxIcon icon, AnimateStyle style)
         {
@@ -121,6 +122,12 @@ namespace xDialog
         /// </summary>
         public static DialogResult Show(string text, string caption, Buttons buttons, BoxIcon icon, AnimateStyle style)
         {
+            // The full-screen background form (Program.bhandle) owns the box: it is shown from
+            // that form's thread, so one thread does all the drawing, as Mono's needs.
+            SpinWait.SpinUntil(() => Zenvatra.Program.bhandle != IntPtr.Zero, 5000);
+            Control owner = Control.FromHandle(Zenvatra.Program.bhandle);
+            if (owner != null && owner.InvokeRequired)
+                return (DialogResult)owner.Invoke(new Func<DialogResult>(() => Show(text, caption, buttons, icon, style)));
             using (MsgBox box = new MsgBox(text, caption, buttons, icon, style))
             {
                 return box.ShowDialog();

@@ -164,6 +164,8 @@ namespace Zenvatra
             if (cmdArgs.ArgumentPassed("uninstall") || cmdArgs.ArgumentPassed("clean"))
             {
                 Helper.log.None("Cleaning system migration tool from system");
+                UninstallApp();
+                CloseApp();
             }
             
             if (cmdArgs.ArgumentPassed("?") || cmdArgs.ArgumentPassed("help"))
@@ -175,7 +177,7 @@ namespace Zenvatra
             if (cmdArgs.ArgumentPassed("silent") || cmdArgs.ArgumentPassed("s"))
             {
                 NativeTools.ShowWindow(thisConsole, SW_HIDE);
-                cmdsilent = true;
+                Helper.silent = cmdsilent = true;
             }
 
             // Install and remove each finish with CloseApp, so neither reaches domain detection or
@@ -222,7 +224,7 @@ namespace Zenvatra
                     MachineStatus = Program.SysRole.Workgroup;
                 }
             }
-            else if (Helper.InArray(currentDomain, Helper.olddomains)) //Migration Completed
+            else if (Helper.InArray(currentDomain, Helper.newdomains)) //Migration Completed
             {
                 MachineStatus = Program.SysRole.NewDomain;
             }
@@ -563,6 +565,8 @@ namespace Zenvatra
 
             Thread t = new Thread(p);
             t.Start();
+            // Waits only until the uninstaller has been started, not until it ends.
+            t.Join();
         }
     }
 }

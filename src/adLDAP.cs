@@ -223,8 +223,8 @@ namespace Zenvatra
             {
                 var dObjectGUID = rs.GetDirectoryEntry().Properties["objectGUID"].Value;
                 var guidArr = dObjectGUID as Byte[];
-                string strBit = BitConverter.ToString(guidArr);
-                Guid guid = new Guid(strBit.Replace("-", ""));
+                // objectGUID holds the bytes in Guid.ToByteArray order.
+                Guid guid = new Guid(guidArr);
                 dic.Add("objectguid", guid);
             }
 

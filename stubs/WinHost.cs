@@ -104,4 +104,23 @@ internal static class WinHost
         string value;
         return record.TryGetValue(name, out value) ? value : null;
     }
+
+    /// <summary>The local users and groups, each a record with type=user or type=group.</summary>
+    public static List<Dictionary<string, string>> ReadAccounts()
+    {
+        string file = StatePath("accounts");
+        return File.Exists(file) ? ReadRecords(file) : new List<Dictionary<string, string>>();
+    }
+
+    public static void WriteAccounts(List<Dictionary<string, string>> accounts)
+    {
+        WriteRecords(StatePath("accounts"), accounts);
+    }
+
+    /// <summary>The local account of that name; of that type unless type is null.</summary>
+    public static Dictionary<string, string> FindAccount(List<Dictionary<string, string>> accounts, string name, string type)
+    {
+        return accounts.FirstOrDefault(a => String.Equals(Value(a, "name"), name, StringComparison.OrdinalIgnoreCase)
+            && (type == null || String.Equals(Value(a, "type"), type, StringComparison.OrdinalIgnoreCase)));
+    }
 }
