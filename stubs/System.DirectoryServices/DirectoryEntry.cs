@@ -62,7 +62,7 @@ namespace System.DirectoryServices
     {
         private const int NotFound = unchecked((int)0x800708AD);
         private readonly PropertyCollection properties = new PropertyCollection();
-        private readonly string name;
+        internal readonly string name;
         private readonly string schemaClass;
 
         public DirectoryEntry(string path) : this(path, null, null)
@@ -113,7 +113,7 @@ namespace System.DirectoryServices
         internal string Password { get; private set; }
 
         /// <summary>Binds a WinNT user or group entry: throws as Windows does when it is missing.</summary>
-        private Dictionary<string, string> Bind()
+        internal Dictionary<string, string> Bind()
         {
             var account = WinHost.FindAccount(WinHost.ReadAccounts(), name, schemaClass);
             if (account == null)
@@ -175,11 +175,6 @@ namespace System.DirectoryServices
         public void Close()
         {
         }
-
-        internal string AccountName
-        {
-            get { return name; }
-        }
     }
 
     /// <summary>The users and groups of the local machine (a WinNT computer entry).</summary>
@@ -195,7 +190,7 @@ namespace System.DirectoryServices
         public DirectoryEntry Find(string name, string schemaClassName)
         {
             DirectoryEntry entry = new DirectoryEntry("WinNT://" + Environment.MachineName + "/" + name + "," + schemaClassName);
-            entry.SchemaClassName.ToString();
+            entry.Bind();
             return entry;
         }
 
@@ -203,17 +198,17 @@ namespace System.DirectoryServices
         public void Remove(DirectoryEntry entry)
         {
             var accounts = WinHost.ReadAccounts();
-            var account = WinHost.FindAccount(accounts, entry.AccountName, null);
+            var account = WinHost.FindAccount(accounts, entry.name, null);
             if (account == null)
                 throw new COMException("The user name could not be found.", unchecked((int)0x800708AD));
             accounts.Remove(account);
             foreach (var group in accounts.Where(a => WinHost.Value(a, "type") == "group"))
             {
                 group["members"] = String.Join(",", (WinHost.Value(group, "members") ?? "").Split(',')
-                    .Where(m => m.Length > 0 && !String.Equals(m, entry.AccountName, StringComparison.OrdinalIgnoreCase)));
+                    .Where(m => m.Length > 0 && !String.Equals(m, entry.name, StringComparison.OrdinalIgnoreCase)));
             }
             WinHost.WriteAccounts(accounts);
-            WinHost.LogEvent("account deleted {0}", entry.AccountName);
+            WinHost.LogEvent("account deleted {0}", entry.name);
         }
     }
 }
