@@ -97,6 +97,9 @@ namespace Zenvatra
             // The taskbar is shown again before exiting because the tool hides it at startup;
             // OnProcessExit does the same when the process ends by another route.
             NativeTools.ShowWindow((IntPtr)Trayhwnd, SW_SHOW);
+            // Ending the process while the background form's window is still being created aborts
+            // the runtime, so its handle is waited for first.
+            SpinWait.SpinUntil(() => bhandle != IntPtr.Zero, 5000);
             Environment.Exit(0);
         }
 
