@@ -133,11 +133,11 @@ namespace Zenvatra
             try
             {
                 using (RegistryKey source = parentKey.OpenSubKey(subKeyName))
-                using (RegistryKey destination = parentKey.CreateSubKey(newSubKeyName))
                 {
                     if (source == null)
                         return false;
-                    CopyKey(source, destination);
+                    using (RegistryKey destination = parentKey.CreateSubKey(newSubKeyName))
+                        CopyKey(source, destination);
                 }
                 parentKey.DeleteSubKeyTree(subKeyName);
                 return true;

@@ -60,7 +60,7 @@ namespace System.DirectoryServices
 
     public class DirectoryEntry : System.ComponentModel.Component
     {
-        private const int NotFound = unchecked((int)0x800708AD);
+        internal const int NotFound = unchecked((int)0x800708AD);
         private readonly PropertyCollection properties = new PropertyCollection();
         internal readonly string name;
         private readonly string schemaClass;
@@ -155,16 +155,14 @@ namespace System.DirectoryServices
             var group = WinHost.FindAccount(accounts, name, "group");
             if (group == null)
                 throw new COMException("The group name could not be found.", unchecked((int)0x800708AC));
-            var member = WinHost.FindAccount(accounts, new DirectoryEntry((string)args[0]).name, null);
-            if (member == null)
-                throw new COMException("The user name could not be found.", NotFound);
+            string member = WinHost.Value(new DirectoryEntry((string)args[0]).Bind(), "name");
             var members = (WinHost.Value(group, "members") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            if (members.Any(m => String.Equals(m, WinHost.Value(member, "name"), StringComparison.OrdinalIgnoreCase)))
+            if (members.Any(m => String.Equals(m, member, StringComparison.OrdinalIgnoreCase)))
                 throw new COMException("The specified account name is already a member of the group.", unchecked((int)0x80070562));
-            members.Add(WinHost.Value(member, "name"));
+            members.Add(member);
             group["members"] = String.Join(",", members);
             WinHost.WriteAccounts(accounts);
-            WinHost.LogEvent("group {0} member added {1}", name, WinHost.Value(member, "name"));
+            WinHost.LogEvent("group {0} member added {1}", name, member);
             return null;
         }
 
@@ -200,7 +198,7 @@ namespace System.DirectoryServices
             var accounts = WinHost.ReadAccounts();
             var account = WinHost.FindAccount(accounts, entry.name, null);
             if (account == null)
-                throw new COMException("The user name could not be found.", unchecked((int)0x800708AD));
+                throw new COMException("The user name could not be found.", DirectoryEntry.NotFound);
             accounts.Remove(account);
             foreach (var group in accounts.Where(a => WinHost.Value(a, "type") == "group"))
             {

@@ -98,7 +98,7 @@ namespace System.Management
 
     public class ManagementObject : ManagementBaseObject
     {
-        private readonly string className;
+        protected readonly string className;
 
         public ManagementObject(string path) : this(new ManagementPath(path))
         {
@@ -174,17 +174,14 @@ namespace System.Management
 
     public class ManagementClass : ManagementObject
     {
-        private readonly string name;
-
         public ManagementClass(string path) : base(new ManagementPath(path))
         {
-            name = path;
         }
 
         /// <summary>Both classes have one instance, this machine.</summary>
         public ManagementObjectCollection GetInstances()
         {
-            return new ManagementObjectCollection(new ManagementObject(name));
+            return new ManagementObjectCollection(new ManagementObject(className));
         }
     }
 
