@@ -51,14 +51,15 @@ namespace xDialog
 
             Label message = new Label();
             message.Text = text;
-            message.AutoSize = true;
+            message.Size = message.GetPreferredSize(new Size(480, 0));
             message.MaximumSize = new Size(480, 0);
             message.Location = new Point(60, 12);
 
             FlowLayoutPanel panel = new FlowLayoutPanel();
             panel.FlowDirection = FlowDirection.LeftToRight;
             panel.AutoSize = true;
-            panel.Location = new Point(60, message.Location.Y + message.PreferredSize.Height + 16);
+            panel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            panel.Location = new Point(60, message.Location.Y + message.Height + 16);
 
             switch (buttons)
             {
