@@ -71,7 +71,7 @@ namespace Zenvatra.Tests
                 WorkingDirectory = Root
             };
             info.EnvironmentVariables["WINHOST_DIR"] = State;
-            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = StatePath("registry");
             info.EnvironmentVariables["HOME"] = Path.Combine(Root, "home");
             info.EnvironmentVariables["USER"] = user;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -148,7 +148,7 @@ namespace Zenvatra.Tests
 
         private string KeyFolder(string key)
         {
-            return Path.Combine(Root, "registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
+            return Path.Combine(StatePath("registry"), "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
         }
 
         /// <summary>A value of an HKLM key as Mono's registry files hold it, null when absent.</summary>

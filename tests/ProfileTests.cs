@@ -19,23 +19,12 @@ namespace Zenvatra.Tests
             return Convert.ToBase64String(binary);
         }
 
-        private static void AddProfile(Host host, string sid, string folder)
-        {
-            host.WriteKey(ProfileList + "\\" + sid, new[] { "Sid", "bytearray", SidValue(sid) },
-                new[] { "Guid", "string", "{" + Guid.NewGuid() + "}" }, new[] { "ProfileImagePath", "expand", folder });
-        }
-
         [Fact]
         public void Phase2RelinksTheProfilesOfOldDomainUsersToTheNewDomain()
         {
             using (var host = new Host(""))
             {
                 File.AppendAllText(host.StatePath("accounts"), PhaseTests.Account);
-                foreach (string user in new[] { "jdoe", "asmith" })
-                    Directory.CreateDirectory(Path.Combine(host.Root, "Users", user));
-                AddProfile(host, OldSids + "1201", Path.Combine(host.Root, "Users", "jdoe"));
-                AddProfile(host, OldSids + "1202", Path.Combine(host.Root, "Users", "asmith"));
-                AddProfile(host, "S-1-5-21-9-9-9-1001", Path.Combine(host.Root, "Users", "stranger"));
                 host.Start("migadmin");
                 host.Answer("RENTEVIK Migration");
                 Assert.True(host.WaitForExit(60));
@@ -47,8 +36,8 @@ namespace Zenvatra.Tests
                     Assert.Equal(SidValue(NewSids + (int.Parse(rid) + 1100)), host.RegValue(key, "Sid"));
                     Assert.Equal("{9a8b7c6d-0002-4e5f-a1b2-00000000" + (int.Parse(rid) + 1100) + "}", host.RegValue(key, "Guid"));
                 }
-                Assert.Contains("Could not find any user matching the SID 'S-1-5-21-9-9-9-1001'", host.Output);
-                Assert.True(host.RegKeyExists(ProfileList + "\\S-1-5-21-9-9-9-1001"));
+                Assert.Contains("Could not find any user matching the name 'bking'", host.Output);
+                Assert.True(host.RegKeyExists(ProfileList + "\\" + OldSids + "1203"));
                 Assert.Contains("SetUserSecurity:", host.Output);
                 Assert.Contains("All user folders and files have been migrated.", host.Output);
                 Assert.Equal("staff.new.example", File.ReadAllText(host.StatePath("domain")));
@@ -62,7 +51,6 @@ namespace Zenvatra.Tests
             using (var host = new Host(""))
             {
                 File.AppendAllText(host.StatePath("accounts"), PhaseTests.Account);
-                host.WriteKey(ProfileList);
                 host.Start("migadmin", "/s");
                 Assert.True(host.WaitForExit(60));
                 Assert.Contains("In slientmode default 'staff.new.example' set", host.Output);
