@@ -151,7 +151,7 @@ namespace Zenvatra
         {
             try
             {
-                DirectoryEntry AD = new DirectoryEntry("WinNT://" + Environment.MachineName + ",computer");
+                using DirectoryEntry AD = new DirectoryEntry("WinNT://" + Environment.MachineName + ",computer");
                 // Find throws if the account does not exist, which ends up in the catch and
                 // returns false.
                 DirectoryEntry NewUser = AD.Children.Find(userName, "user");
@@ -171,7 +171,7 @@ namespace Zenvatra
         public static bool UserinGroup(string UserName)
         {
             var groups = UserPrincipal.Current.GetAuthorizationGroups();
-            var group = groups.FirstOrDefault(principal => UserName == "Administrators");
+            var group = groups.FirstOrDefault(principal => principal.Name == "Administrators");
             bool inadmingroup = (group != null);
             return inadmingroup;
         }
@@ -251,17 +251,18 @@ namespace Zenvatra
                 return new NameValueCollection();
             }
 
-            ManagementObjectSearcher searcher =
+            using ManagementObjectSearcher searcher =
                         new ManagementObjectSearcher(@"root\SecurityCenter2",
                         "SELECT * FROM " + product);
             NameValueCollection information = new NameValueCollection();
-            foreach (ManagementObject virusChecker in searcher.Get())
+            using ManagementObjectCollection products = searcher.Get();
+            foreach (ManagementObject virusChecker in products)
             {
                 foreach (PropertyData data in virusChecker.Properties)
                 {
                     // NameValueCollection.Add keeps repeated keys, so properties from several
                     // products accumulate under one key.
-                    information.Add(data.Name.ToString(), data.Value.ToString());
+                    information.Add(data.Name.ToString(), data.Value?.ToString());
                 }
 
             }
@@ -273,9 +274,9 @@ namespace Zenvatra
         {
             try
             {
-                PrincipalContext ctx = new PrincipalContext(ContextType.Machine, Environment.MachineName);
+                using (PrincipalContext ctx = new PrincipalContext(ContextType.Machine, Environment.MachineName))
 
-                UserPrincipal p = UserPrincipal.FindByIdentity(ctx, userName);
+                using (UserPrincipal p = UserPrincipal.FindByIdentity(ctx, userName))
                 if (p != null)
                     return true;
                 else
@@ -403,7 +404,7 @@ namespace Zenvatra
                 return false;
             }
 
-            UserPrincipal up;
+            UserPrincipal up = null;
             try
             {
                 log.Info("Building User Information");
@@ -429,6 +430,8 @@ namespace Zenvatra
             catch (Exception e)
             {
                 log.Error("Create user failed: {0}", e.Message);
+                up?.Dispose();
+                pc.Dispose();
                 xDialog.MsgBox.Show("Failed to create user. " + e.Message, "ERROR",
                                     xDialog.MsgBox.Buttons.OK,
                                     xDialog.MsgBox.BoxIcon.Error, xDialog.MsgBox.AnimateStyle.FadeIn);

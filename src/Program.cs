@@ -519,6 +519,7 @@ namespace Zenvatra
                             }
 
                         }
+                        row.Close();
                     }
 
 

@@ -122,7 +122,7 @@ namespace Zenvatra
         private static void DisplayUserInformation(string username, string passowrd, string domain, string SearchUser)
         {
             SearchResult rs = null;
-            if (username.Trim().IndexOf("@", StringComparison.Ordinal) > 0)
+            if (SearchUser.Trim().IndexOf("@", StringComparison.Ordinal) > 0)
             {
                 rs = SearchUserByEmail(GetDirectorySearcher(username, passowrd, domain), SearchUser.Trim());
             }
@@ -292,8 +292,7 @@ namespace Zenvatra
             {
                 var dObjectGUID = rs.GetDirectoryEntry().Properties["objectGUID"].Value;
                 var guidArr = dObjectGUID as Byte[];
-                string strBit = BitConverter.ToString(guidArr);
-                Guid guid = new Guid(strBit.Replace("-", ""));
+                Guid guid = new Guid(guidArr);
                 Console.WriteLine("objectGUID. : " + guid);
             }
 

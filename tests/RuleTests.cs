@@ -130,6 +130,25 @@ namespace Zenvatra.Tests
                 Assert.Null(adLDAP.DicUserInformation("migadmin", "M1gr@tion!", "old.example", "S-1-5-21-9-9-9-1001"));
                 Assert.Null(adLDAP.DicUserInformation("migadmin", "wrong", "old.example", "jdoe"));
             }
+
+            [Fact]
+            public void SearchByMailShowsTheUserWithItsGuid()
+            {
+                var guid = adLDAP.DicUserInformation("migadmin", "M1gr@tion!", "dc1.staff.new.example", "jdoe")["objectguid"];
+                var output = new StringWriter();
+                var console = Console.Out;
+                Console.SetOut(output);
+                try
+                {
+                    // A search that misses shows a message box, which would wait for an answer.
+                    Assert.True(System.Threading.Tasks.Task.Run(() => adLDAP.SearchUserName("migadmin", "M1gr@tion!", "dc1.staff.new.example", "jdoe@staff.new.example")).Wait(20000));
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                Assert.Contains("objectGUID. : " + guid, output.ToString());
+            }
         }
     }
 }
