@@ -1,8 +1,7 @@
 namespace Zenvatra
 {
     /// <summary>
-    /// Holds logging settings only and writes nothing itself. The logpath property stores its value
-    /// in _Errorlog, and errorlog stores its value in _Logpath.
+    /// Holds logging settings only and writes nothing itself.
     /// </summary>
     public static class ConLogger
     {
@@ -28,14 +27,14 @@ namespace Zenvatra
 
         public static string logpath
         {
-            set { _Errorlog = value; }
-            get { return _Errorlog; }
+            set { _Logpath = value; }
+            get { return _Logpath; }
         }
 
         public static string errorlog
         {
-            set { _Logpath = value; }
-            get { return _Logpath; }
+            set { _Errorlog = value; }
+            get { return _Errorlog; }
         }
 
         public static string logfilename
