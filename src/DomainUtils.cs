@@ -60,14 +60,14 @@ namespace Zenvatra
         {
 
             String workstationName = "";
-            ManagementClass os;
+            ManagementClass computerSystemClass;
             ManagementObjectCollection moc;
             // Returns "" instead of throwing when WMI cannot be queried, so callers must treat an
             // empty name as unknown.
             try
             {
-                os = new ManagementClass("Win32_ComputerSystem");
-                moc = os.GetInstances();
+                computerSystemClass = new ManagementClass("Win32_ComputerSystem");
+                moc = computerSystemClass.GetInstances();
             }
             catch (ManagementException e)
             {
@@ -138,8 +138,8 @@ namespace Zenvatra
 
         static string GetWorkGroup()
         {
-            ManagementObject objMoosd = new ManagementObject(String.Format("Win32_ComputerSystem.Name='{0}'", Environment.MachineName));
-            Object objdomain = objMoosd["Workgroup"];
+            ManagementObject computerSystem = new ManagementObject(String.Format("Win32_ComputerSystem.Name='{0}'", Environment.MachineName));
+            Object objdomain = computerSystem["Workgroup"];
             if (objdomain != null)
                 Helper.log.Debug("GetWorkGroup {0}", objdomain);
             // A missing Workgroup value comes back as "".
@@ -150,12 +150,12 @@ namespace Zenvatra
         {
             String domainName = "";
 
-            ManagementClass os;
+            ManagementClass computerSystemClass;
             ManagementObjectCollection moc;
             try
             {
-                os = new ManagementClass("Win32_ComputerSystem");
-                moc = os.GetInstances();
+                computerSystemClass = new ManagementClass("Win32_ComputerSystem");
+                moc = computerSystemClass.GetInstances();
             }
             catch (ManagementException e)
             {
@@ -192,24 +192,24 @@ namespace Zenvatra
                                 String Password)
         {
             Helper.log.Info("Joining computer '{0}' to {1} ...", Environment.MachineName, NewDomain);
-            ManagementObject objMoosd = new ManagementObject(new ManagementPath("Win32_ComputerSystem.Name='" + Environment.MachineName + "'"));
+            ManagementObject computerSystem = new ManagementObject(new ManagementPath("Win32_ComputerSystem.Name='" + Environment.MachineName + "'"));
             try
             {
                 // "Joins a computer to a domain or unjoins a computer from its domain to the workgroup.
 
                 try
                 {
-                    ManagementBaseObject inp = objMoosd.GetMethodParameters("JoinDomainOrWorkgroup");
+                    ManagementBaseObject inp = computerSystem.GetMethodParameters("JoinDomainOrWorkgroup");
                     inp["Name"] = NewDomain;
                     inp["Password"] = Password;
                     // The account is qualified with the target domain, so "SCHOOL" and "admin"
                     // give "SCHOOL\admin".
                     inp["UserName"] = NewDomain + @"\" + UserName;
-                    inp["FJoinOptions"] = 3; // NETSETUP_JOIN_DOMAIN | NETSETUP_ACCT_CREATE
+                    inp["FJoinOptions"] = (int)(JoinOptions.NETSETUP_JOIN_DOMAIN | JoinOptions.NETSETUP_ACCT_CREATE);
 
                     Helper.log.Info("Joining machine to domain '{0}'...",inp["Name"]);
 
-                    ManagementBaseObject res = objMoosd.InvokeMethod("JoinDomainOrWorkgroup", inp, null);
+                    ManagementBaseObject res = computerSystem.InvokeMethod("JoinDomainOrWorkgroup", inp, null);
                     Helper.log.Info("JoinDomainOrWorkgroup return code: '{0}'", res["ReturnValue"]);
 
                     // ReturnValue arrives boxed as uint. Unboxing it to any other type throws
@@ -233,27 +233,27 @@ namespace Zenvatra
             }
             finally
             {
-                if (objMoosd != null) { objMoosd.Dispose(); }
+                if (computerSystem != null) { computerSystem.Dispose(); }
             }
         }
 
         public static void JoinWorkgroup()
         {
-            using (ManagementObject objMoosd = new ManagementObject(new ManagementPath("Win32_ComputerSystem.Name='" + Environment.MachineName + "'")))
+            using (ManagementObject computerSystem = new ManagementObject(new ManagementPath("Win32_ComputerSystem.Name='" + Environment.MachineName + "'")))
             {
                  try
                 {
                     // Joins the fixed workgroup "Migration" without credentials. The return value
                     // is only logged and every exception is caught, so the caller gets no result.
                     object[] methodArgs = new Object[] { "Migration", null, null, null };
-                    object objReturnValue = objMoosd.InvokeMethod("JoinDomainOrWorkgroup", methodArgs);
+                    object objReturnValue = computerSystem.InvokeMethod("JoinDomainOrWorkgroup", methodArgs);
 
                     Helper.log.Info("JoinDomainOrWorkgroup return code: '{0}'", objReturnValue);
 
                 }
-                catch (Exception eMoose)
+                catch (Exception ex)
                 {
-                    Helper.log.Error( "Unable join Workgroup '{0}'" , eMoose.Message); 
+                    Helper.log.Error( "Unable join Workgroup '{0}'" , ex.Message); 
                 }
             } // End Using
         }
@@ -264,16 +264,16 @@ namespace Zenvatra
             // "PC01\admin". If WMI fails it yields "", and the account becomes "\admin".
             string domainName = GetDomainName();
 
-            using (ManagementObject objMoosd = new ManagementObject(new ManagementPath("Win32_ComputerSystem.Name='" + Environment.MachineName + "'")))
+            using (ManagementObject computerSystem = new ManagementObject(new ManagementPath("Win32_ComputerSystem.Name='" + Environment.MachineName + "'")))
                 {
 
             try
                 {
-                    ManagementBaseObject inp = objMoosd.GetMethodParameters("Rename");
+                    ManagementBaseObject inp = computerSystem.GetMethodParameters("Rename");
                     inp["Name"] = NewName;
                     inp["Password"] = Password;
                     inp["UserName"] = domainName + @"\" + UserName;
-                    ManagementBaseObject res = objMoosd.InvokeMethod("Rename", inp, null);
+                    ManagementBaseObject res = computerSystem.InvokeMethod("Rename", inp, null);
 
                     Helper.log.Info("Machine Rename return code: '{0}'", res["ReturnValue"]);
 
