@@ -41,7 +41,6 @@ namespace Zenvatra
 
         public static void LoadDefaults()
         {
-            log = null;
             // Replaces the Debug-level logger created at startup with one at the level configured
             // under "debug".
             log = new ConsoleLogger((ServerLogLevel)loglevel);
@@ -154,9 +153,9 @@ namespace Zenvatra
                 using DirectoryEntry AD = new DirectoryEntry("WinNT://" + Environment.MachineName + ",computer");
                 // Find throws if the account does not exist, which ends up in the catch and
                 // returns false.
-                DirectoryEntry NewUser = AD.Children.Find(userName, "user");
-                AD.Children.Remove(NewUser);
-                NewUser.Close();
+                DirectoryEntry user = AD.Children.Find(userName, "user");
+                AD.Children.Remove(user);
+                user.Close();
                 AD.Close();
                 Helper.log.Info("Deleted Account " + userName);
                 return true;
@@ -172,8 +171,7 @@ namespace Zenvatra
         {
             var groups = UserPrincipal.Current.GetAuthorizationGroups();
             var group = groups.FirstOrDefault(principal => principal.Name == "Administrators");
-            bool inadmingroup = (group != null);
-            return inadmingroup;
+            return group != null;
         }
 
         public static string ConvertToSid(Object Sid)
@@ -203,15 +201,15 @@ namespace Zenvatra
 
         public static Boolean isAdmin(String username)
         {
-            using (PrincipalContext adContext = new PrincipalContext(ContextType.Machine, Environment.MachineName))
-            using (PrincipalContext domain = new PrincipalContext(ContextType.Domain))
+            using (PrincipalContext machineContext = new PrincipalContext(ContextType.Machine, Environment.MachineName))
+            using (PrincipalContext domainContext = new PrincipalContext(ContextType.Domain))
             {
 
                 // The user is looked up in the domain, but the group is the local machine's
                 // Administrators. If the user is not found in the domain, the result is false.
-                UserPrincipal user = UserPrincipal.FindByIdentity(domain, IdentityType.SamAccountName, username);
+                UserPrincipal user = UserPrincipal.FindByIdentity(domainContext, IdentityType.SamAccountName, username);
 
-                GroupPrincipal group = GroupPrincipal.FindByIdentity(adContext, "Administrators");
+                GroupPrincipal group = GroupPrincipal.FindByIdentity(machineContext, "Administrators");
                 // GetMembers(true) expands nested groups, so membership through a domain group
                 // also counts. The name comparison ignores case.
                 foreach (UserPrincipal groupUser in group.GetMembers(true))
@@ -262,7 +260,7 @@ namespace Zenvatra
                 {
                     // NameValueCollection.Add keeps repeated keys, so properties from several
                     // products accumulate under one key.
-                    information.Add(data.Name.ToString(), data.Value?.ToString());
+                    information.Add(data.Name, data.Value?.ToString());
                 }
 
             }
@@ -371,12 +369,12 @@ namespace Zenvatra
                 if (isAdmin)
                 {
                     group = AD.Children.Find("Administrators", "group");
-                    if (group != null) { group.Invoke("Add", new object[] { newuser.Path.ToString() }); }
+                    if (group != null) { group.Invoke("Add", new object[] { newuser.Path }); }
                 }
                 else
                 {
                     group = AD.Children.Find("Guests", "group");
-                    if (group != null) { group.Invoke("Add", new object[] { newuser.Path.ToString() }); }
+                    if (group != null) { group.Invoke("Add", new object[] { newuser.Path }); }
                 }
             }
             catch (Exception ex) { Console.WriteLine(ex.Message); }
