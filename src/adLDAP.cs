@@ -119,16 +119,16 @@ namespace Zenvatra
             }
         }
 
-        private static void DisplayUserInformation(string username, string passowrd, string domain, string SearchUser)
+        private static void DisplayUserInformation(string username, string password, string domain, string SearchUser)
         {
             SearchResult rs = null;
             if (SearchUser.Trim().IndexOf("@", StringComparison.Ordinal) > 0)
             {
-                rs = SearchUserByEmail(GetDirectorySearcher(username, passowrd, domain), SearchUser.Trim());
+                rs = SearchUserByEmail(GetDirectorySearcher(username, password, domain), SearchUser.Trim());
             }
             else
             {
-                rs = SearchUserByUserName(GetDirectorySearcher(username, passowrd, domain), SearchUser.Trim());
+                rs = SearchUserByUserName(GetDirectorySearcher(username, password, domain), SearchUser.Trim());
             }
             if (rs != null)
             {
@@ -221,8 +221,7 @@ namespace Zenvatra
 
             if (rs.GetDirectoryEntry().Properties["objectGUID"].Value != null)
             {
-                var dObjectGUID = rs.GetDirectoryEntry().Properties["objectGUID"].Value;
-                var guidArr = dObjectGUID as Byte[];
+                var guidArr = rs.GetDirectoryEntry().Properties["objectGUID"].Value as Byte[];
                 // objectGUID holds the bytes in Guid.ToByteArray order.
                 Guid guid = new Guid(guidArr);
                 dic.Add("objectguid", guid);
@@ -230,8 +229,7 @@ namespace Zenvatra
 
             if (rs.GetDirectoryEntry().Properties["objectSid"].Value != null)
             {
-                var dobjectSid = rs.GetDirectoryEntry().Properties["objectSid"].Value;
-                var sidArr = (byte[])dobjectSid;
+                var sidArr = (byte[])rs.GetDirectoryEntry().Properties["objectSid"].Value;
                 // The directory stores the SID in binary form. SecurityIdentifier renders it as
                 // "S-1-5-…" text.
                 SecurityIdentifier objSid = new SecurityIdentifier(sidArr, 0);
@@ -290,16 +288,14 @@ namespace Zenvatra
 
             if (rs.GetDirectoryEntry().Properties["objectGUID"].Value != null)
             {
-                var dObjectGUID = rs.GetDirectoryEntry().Properties["objectGUID"].Value;
-                var guidArr = dObjectGUID as Byte[];
+                var guidArr = rs.GetDirectoryEntry().Properties["objectGUID"].Value as Byte[];
                 Guid guid = new Guid(guidArr);
                 Console.WriteLine("objectGUID. : " + guid);
             }
 
             if (rs.GetDirectoryEntry().Properties["objectSid"].Value != null)
             {
-                var dobjectSid = rs.GetDirectoryEntry().Properties["objectSid"].Value;
-                var sidArr = (byte[])dobjectSid;
+                var sidArr = (byte[])rs.GetDirectoryEntry().Properties["objectSid"].Value;
                 SecurityIdentifier objSid = new SecurityIdentifier(sidArr, 0);
                 Console.WriteLine("objectSid. : " + objSid);
             }
@@ -480,11 +476,11 @@ namespace Zenvatra
         {
             // Throws FormatException if the string is not a Guid. SearchUserByGuid catches that
             // and returns null.
-            Guid tms = new Guid(guidstring);
-            byte[] tmba = tms.ToByteArray();
+            Guid guid = new Guid(guidstring);
+            byte[] guidBytes = guid.ToByteArray();
 
             StringBuilder sb = new StringBuilder();
-            foreach (byte b in tmba)
+            foreach (byte b in guidBytes)
             {
                 sb.Append(string.Format(@"\{0}", b.ToString("X2")));
             }
