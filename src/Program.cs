@@ -130,7 +130,7 @@ namespace Zenvatra
             NativeTools.SetWindowPos(thisConsole, new IntPtr(HWND_TOPMOST), 0, 0, 0, 0, 1);
             // Removing Close from the console's system menu keeps a user from ending a run halfway
             // through a phase.
-            NativeTools.DeleteMenu(NativeTools.GetSystemMenu(NativeTools.GetConsoleWindow(), false), Program.SC_CLOSE, 0);
+            NativeTools.DeleteMenu(NativeTools.GetSystemMenu(NativeTools.GetConsoleWindow(), false), Program.SC_CLOSE, MF_BYCOMMAND);
             
             Helper.LoadDefaults();
             Helper.log.None("--Start--");
@@ -338,8 +338,8 @@ namespace Zenvatra
                     // The first attempt asks for the computer account to be deleted on the old
                     // domain; that needs the domain to be reachable and the account to have rights
                     // there.
-                    int st = DomainUtils.NetUnjoinDomain(Environment.MachineName.ToLower(), currentDomain + @"\" + Helper.userName, Helper.userPassword, DomainUtils.UnJoinOptions.NETSETUP_ACCT_DELETE);
-                    if (st.Equals(0))
+                    int status = DomainUtils.NetUnjoinDomain(Environment.MachineName.ToLower(), currentDomain + @"\" + Helper.userName, Helper.userPassword, DomainUtils.UnJoinOptions.NETSETUP_ACCT_DELETE);
+                    if (status.Equals(0))
                     {
                         Helper.log.Info("Computer has been unjoined from '{0}' domain and will be rebooted", currentDomain);
                     }
@@ -350,12 +350,12 @@ namespace Zenvatra
                         // Without the delete option the unjoin only changes local state, so it can
                         // succeed off the network; a positive status here means even the local
                         // unjoin failed.
-                        int st1 = DomainUtils.NetUnjoinDomain(Environment.MachineName.ToLower(), currentDomain + @"\" + Helper.userName, Helper.userPassword, DomainUtils.UnJoinOptions.NONE);
+                        int forcedStatus = DomainUtils.NetUnjoinDomain(Environment.MachineName.ToLower(), currentDomain + @"\" + Helper.userName, Helper.userPassword, DomainUtils.UnJoinOptions.NONE);
                         // A zero status falls through to the reboot; only a positive error code
                         // stops the run.
-                        if (st1 > 0)
+                        if (forcedStatus > 0)
                         {
-                            xDialog.MsgBox.Show("Unable to unjoin domain please contact RENTEVIK IT Support (" + st1 + ")", "Information", xDialog.MsgBox.Buttons.OK, xDialog.MsgBox.BoxIcon.Error, xDialog.MsgBox.AnimateStyle.FadeIn);
+                            xDialog.MsgBox.Show("Unable to unjoin domain please contact RENTEVIK IT Support (" + forcedStatus + ")", "Information", xDialog.MsgBox.Buttons.OK, xDialog.MsgBox.BoxIcon.Error, xDialog.MsgBox.AnimateStyle.FadeIn);
                             CloseApp();
                         }
                     }
@@ -445,7 +445,7 @@ namespace Zenvatra
                             //Looking for the sid we need to convert to sam to look up on new domain
                             if (s == "Guid")
                             {
-                                Dictionary<string, object> results = null;
+                                Dictionary<string, object> oldUser = null;
                                 foreach (var domain in Helper.olddomains)
                                 {
                                     Helper.log.Verbose("{0} {1}", Helper.userName, domain);
@@ -453,17 +453,17 @@ namespace Zenvatra
                                     // account's credentials, and the first non-null result wins,
                                     // so the order of olddomains decides which domain answers for
                                     // a SID found in more than one.
-                                    results = adLDAP.DicUserInformation(Helper.userName, Helper.userPassword, domain, Helper.ConvertToSid(row.GetValue("Sid")));
-                                    if (results != null) { break; }
+                                    oldUser = adLDAP.DicUserInformation(Helper.userName, Helper.userPassword, domain, Helper.ConvertToSid(row.GetValue("Sid")));
+                                    if (oldUser != null) { break; }
                                 }
 
-                                if (results == null)
+                                if (oldUser == null)
                                 {
                                     Helper.log.Warn("Could not find any user matching the SID '{0}'", Helper.ConvertToSid(row.GetValue("Sid")));
                                 }
-                                else if (results != null)
+                                else if (oldUser != null)
                                 {
-                                    foreach (KeyValuePair<string, object> r in results)
+                                    foreach (KeyValuePair<string, object> r in oldUser)
                                     {
                                         Helper.log.Debug("{0} : {1}", r.Key, r.Value);
                                         // The new-domain lookup runs only when the old result has
@@ -472,10 +472,10 @@ namespace Zenvatra
                                         // new domain.
                                         if (r.Key.Contains("objectsid"))
                                         {
-                                            var results1 = adLDAP.DicUserInformation(Helper.userName, Helper.userPassword, Helper.config.GetValue("server", "newdomain"), results["samaccountname"].ToString());
-                                            if (results1 == null)
+                                            var newUser = adLDAP.DicUserInformation(Helper.userName, Helper.userPassword, Helper.config.GetValue("server", "newdomain"), oldUser["samaccountname"].ToString());
+                                            if (newUser == null)
                                             {
-                                                Helper.log.Warn("Could not find any user matching the name '{0}'", results["samaccountname"].ToString());
+                                                Helper.log.Warn("Could not find any user matching the name '{0}'", oldUser["samaccountname"].ToString());
                                             }
                                             else if (!Directory.Exists(path))
                                             {
@@ -483,18 +483,18 @@ namespace Zenvatra
                                             }
                                             else
                                             {
-                                                string sid = results1["objectsid"].ToString();
-                                                string guid = results1["objectguid"].ToString();
+                                                string sid = newUser["objectsid"].ToString();
+                                                string guid = newUser["objectguid"].ToString();
 
-                                                Helper.log.Warn("Updating Registry Keys '{0}'", results1["objectsid"]);
+                                                Helper.log.Warn("Updating Registry Keys '{0}'", newUser["objectsid"]);
                                                 // Sid and Guid are rewritten inside the old key
                                                 // before it is renamed, so the renamed key already
                                                 // carries the new identity.
                                                 row.SetValue("Sid", RegUtil.GetSidBinary(sid), RegistryValueKind.Binary);
                                                 row.SetValue("Guid", "{" + guid + "}", RegistryValueKind.String);
 
-                                                string oldSid = results["objectsid"].ToString();
-                                                string newSid = results1["objectsid"].ToString();
+                                                string oldSid = oldUser["objectsid"].ToString();
+                                                string newSid = newUser["objectsid"].ToString();
                                                 Helper.log.Debug("Renaming profile registry keys '{0}' to '{1}'", oldSid, newSid);
                                                 // Renaming uses the parent ProfList handle opened
                                                 // for writing; row still refers to the key under its
@@ -506,9 +506,9 @@ namespace Zenvatra
                                                 // SID is granted rights, and inherited permissions
                                                 // are reapplied last so child files pick up the new
                                                 // owner.
-                                                UserPermission.RemoveUserRights(path, results["objectsid"].ToString());
+                                                UserPermission.RemoveUserRights(path, oldUser["objectsid"].ToString());
                                                 Helper.log.Debug("Adding user permissions '{0}'", path);
-                                                UserPermission.SetUserSecurity(path, results1["objectsid"].ToString());
+                                                UserPermission.SetUserSecurity(path, newUser["objectsid"].ToString());
                                                 Helper.log.Debug("Updating user folder ACL '{0}'", path);
                                                 UserPermission.ReplaceAllPermissionsFromObject(path);
                                             }
@@ -528,7 +528,7 @@ namespace Zenvatra
                 {
                     if (ProfList != null)
                     {
-                        ((IDisposable)ProfList).Dispose();
+                        ProfList.Dispose();
                     }
                 }
                 RestoreConsoleWindow();
