@@ -27,7 +27,7 @@ namespace Zenvatra
 			{
 				// GDI+ keeps the file open while the image is alive. The field holds the image for
 				// the form's lifetime.
-				Backimage = (Bitmap) Bitmap.FromFile(imgPath,true);
+				Backimage = Bitmap.FromFile(imgPath,true);
 				BackgroundImage = Backimage;
 				BackgroundImageLayout = ImageLayout.Stretch;
 				DoubleBuffered = true;

@@ -17,14 +17,14 @@ namespace Zenvatra
 
         public IniConfig(string file)
         {
-            var lines = File.ReadAllText(path + file);
+            var text = File.ReadAllText(path + file);
 
             var data = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
             ini[""] = data;
 
             // Splitting on "\n" and then trimming also strips a trailing "\r", so CRLF files
             // parse. Blank lines are dropped.
-            foreach (var line in lines
+            foreach (var line in text
               .Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries)
               .Where(t => !string.IsNullOrWhiteSpace(t))
               .Select(t => t.Trim()))
